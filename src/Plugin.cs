@@ -13,6 +13,7 @@ using MegaTooManyEmotes.Configuration;
 using MegaTooManyEmotes.Shared;
 using TooManyEmotes;
 using UnityEngine;
+using MegaEmoteConfig = MegaTooManyEmotes.Configuration.MegaEmoteConfig;
 
 namespace MegaTooManyEmotes
 {
@@ -47,9 +48,9 @@ namespace MegaTooManyEmotes
             MegaEmoteLoader.Initialize(
                 pluginDirectory,
                 MegaEmoteConfig.CustomTabDisplayName.Value,
-                EmotesData.bundleFiles,
-                EmotesData.buildCatalog(),
-                EmotesData.buildVmdEmoteCatalog(),
+                MegaEmotes_SelbeRia.GeneratedCatalog.BundleFiles,
+                MegaEmotes_SelbeRia.GeneratedCatalog.All,
+                MegaEmotes_SelbeRia.GeneratedCatalog.VmdEmotes,
                 this,
                 Log);
         }

@@ -13,35 +13,55 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Logging;
 using HarmonyLib;
 using MegaTooManyEmotes.Configuration;
 using TMPro;
 using TooManyEmotes;
 using TooManyEmotes.Audio;
+using TooManyEmotes.UI;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 
 namespace MegaTooManyEmotes.Shared
 {
+    using Plugin = TooManyEmotes.Plugin;
+
     /// <summary>
     /// Registers all addon emote definitions into TooManyEmotes.
     ///
     /// This runs during Plugin.Awake() so custom definitions are available before
     /// later initialization stages.
+    ///
+    /// Startup orchestrator. A pack plugin calls <see cref="Initialize"/> with its
+    /// own catalog and asset bundle names. Only the first call does any work.
+    ///
+    /// Registration steps for each emote:
+    ///   1. Load AnimationClip     from pack's animation bundle.
+    ///   2. Load AudioClip         from pack's audio bundle.
+    ///   3. Patch AnimationClip name with TMEID key.
+    ///   4. Append to TMEID's customAnimationClips lists.
+    ///   5. Register audio in the game's TMEID audio manager sets.
+    ///   6. Track metadata in RegisteredEmotes so we can patch Unlockable data afterwards.
+    ///   7. Once all emotes are registered, call BuildEmotesList() and ApplyMetadataToEmotes().
     /// </summary>
     internal static class MegaEmoteLoader
     {
+        // ------------------------------------------------------------------ //
+        // Reflection cache for AudioManager sets and EmotesManager dicts
+        // ------------------------------------------------------------------ //
+
         /// <summary>
         /// These reflection handles are filled by ResolveReflectionFields. Each stays null when its
         /// field is not found, and every use goes through ?., so that collection is then skipped.
         /// </summary>
-        private static System.Reflection.FieldInfo? _loadedAudioClipsField;
-        private static System.Reflection.FieldInfo? _loadedAudioClipsDmcaFreeField;
-        private static System.Reflection.FieldInfo? _audioClipsDictDmcaField;
-        private static System.Reflection.FieldInfo? _audioClipsDictDmcaFreeField;
-        private static System.Reflection.FieldInfo? _complementaryEmotesDefaultField;
+        private static FieldInfo? _loadedAudioClipsField;
+        private static FieldInfo? _loadedAudioClipsDmcaFreeField;
+        private static FieldInfo? _audioClipsDictDmcaField;
+        private static FieldInfo? _audioClipsDictDmcaFreeField;
+        private static FieldInfo? _complementaryEmotesDefaultField;
         /// <summary>
         /// Set at the start of Initialize, so a second call returns at once, even after an aborted
         /// first run.
@@ -53,6 +73,10 @@ namespace MegaTooManyEmotes.Shared
         /// </summary>
         private static bool _isApplyingMetadata;
         private static ManualLogSource? _log;
+
+        // ------------------------------------------------------------------ //
+        // Public API — called by each pack plugin
+        // ------------------------------------------------------------------ //
 
         internal static void Initialize(
             string pluginDirectory,
@@ -74,6 +98,7 @@ namespace MegaTooManyEmotes.Shared
             _log = log;
 
             // VmdEmotePlayer gets the logger before any VMD file is parsed.
+            // Let VmdEmotePlayer access the logger for binary VMD load / animator warnings.
             VmdEmotePlayer.SetLogger(log);
 
             // The AudioManager and EmotesManager fields must be resolved before any audio
@@ -84,6 +109,7 @@ namespace MegaTooManyEmotes.Shared
             // folder, both under the plugin directory.
             var assetDirectory = Path.Combine(pluginDirectory, "assetbundles");
 
+            // Phase 1: Load asset bundles.
             // Load AssetBundles (Unity animation/audio path).
             foreach (var bundleFile in bundleFiles)
             {
@@ -125,10 +151,11 @@ namespace MegaTooManyEmotes.Shared
             }
 
             // Both settings are read once here and used for every definition in this run.
-            var unlockByDefault = MegaEmoteConfig.UnlockAllByDefault.Value;
-            var includeBaseOverlaps = MegaEmoteConfig.IncludeBaseTooManyEmotesOverlaps.Value;
+            var unlockByDefault = Configuration.MegaEmoteConfig.UnlockAllByDefault.Value;
+            var includeBaseOverlaps = Configuration.MegaEmoteConfig.IncludeBaseTooManyEmotesOverlaps.Value;
 
             int registered = 0;
+            // Phase 2: Register bundle animation clips.
             // Definitions register in display-name order, ignoring case ("apple", "Banana",
             // "cherry"), which fixes the order of RegisteredEmotes and of the clips appended to
             // customAnimationClips.
@@ -145,6 +172,7 @@ namespace MegaTooManyEmotes.Shared
                 }
             }
 
+            // Phase 3: Register VMD clips.
             // Load and register VMD emotes — these run regardless of the number
             // of Unity bundles loaded, and even with none at all.
             string vmdDirectory = Path.Combine(pluginDirectory, "vmd");
@@ -153,10 +181,7 @@ namespace MegaTooManyEmotes.Shared
             // clones, can serve as templates.
             foreach (var def in vmdDefs.OrderBy(d => d.DisplayName, StringComparer.OrdinalIgnoreCase))
             {
-                if (def.IsBaseOverlap && !includeBaseOverlaps)
-                {
-                    continue;
-                }
+                if (def.IsBaseOverlap && !includeBaseOverlaps) continue;
 
                 if (TryRegisterVmdEmote(def, vmdDirectory, unlockByDefault, coroutineHost))
                 {
@@ -164,20 +189,29 @@ namespace MegaTooManyEmotes.Shared
                 }
             }
 
+            // Phase 4: Register already-loaded audio clips into the game's sets.
+            // VMD OGG clips are loaded async and registered again when each load completes.
+            // Bundle clips are synchronous.
             // Covers only clips already decoded into AudioByKey. Bundle audio is registered when
             // first requested, and each OGG clip registers itself when its coroutine finishes.
             RegisterAllAudioInManager();
 
             _log.LogInfo($"Registered {registered} emotes across {LoadedBundles.Count} bundles and {vmdDefs.Count} VMD clips. Rebuilding TooManyEmotes list...");
+            // Phase 5: Let TMEID rebuild the composite emote list it uses at runtime.
             // ApplyMetadataToEmotes looks each pack emote up in allUnlockableEmotesDict, so it has
             // to run after the list rebuild; an emote that is not in the dictionary is skipped.
             EmotesManager.BuildEmotesList();
+            // Phase 6: Patch metadata onto the Unlockable objects TMEID created.
             ApplyMetadataToEmotes();
             AdditionalEmoteData.SetAdditionalEmoteData();
             AdditionalEmoteData.SetAdditionalPropData();
             AdditionalEmoteData.SetAdditionalMusicData();
             _log.LogInfo($"Initialization complete with {RegisteredEmotes.Count} active emotes.");
         }
+
+        // ------------------------------------------------------------------ //
+        // Metadata patching
+        // ------------------------------------------------------------------ //
 
         /// <summary>
         /// Copies registration data onto each pack emote's UnlockableEmote on every pass. Contains
@@ -186,20 +220,19 @@ namespace MegaTooManyEmotes.Shared
         internal static void ApplyMetadataToEmotes()
         {
             // Nothing to do when Initialize aborted or no emote registered.
-            if(_isApplyingMetadata || RegisteredEmotes.Count == 0)
-            {
-                return;
-            }
+            if (_isApplyingMetadata) return;
+            if (RegisteredEmotes.Count == 0) return;
 
             _isApplyingMetadata = true;     
             try
             {
-                var traversalEnabled = MegaEmoteConfig.EnableTraversalEmotes.Value;
-                var playAudioLocalOnly = MegaEmoteConfig.PlayAudioWithoutBoombox.Value;
-                var unlockAll = MegaEmoteConfig.UnlockAllByDefault.Value;
+                var traversalEnabled = Configuration.MegaEmoteConfig.EnableTraversalEmotes.Value;
+                var playAudioLocalOnly = Configuration.MegaEmoteConfig.PlayAudioWithoutBoombox.Value;
+                var unlockAll = Configuration.MegaEmoteConfig.UnlockAllByDefault.Value;
 
                 // Keep the shared complementary defaults list in sync with the unlocked pack emotes.
-                var complementaryDefaults = _complementaryEmotesDefaultField?.GetValue(null) as List<UnlockableEmote>;
+                var complementaryDefaults =
+                    _complementaryEmotesDefaultField?.GetValue(null) as List<UnlockableEmote>;
 
                 foreach (var emote in RegisteredEmotes)
                 {
@@ -253,6 +286,11 @@ namespace MegaTooManyEmotes.Shared
                         unlockable.isBoomboxAudio = false;
                         AdditionalEmoteData.SetEmoteDoesNotUseBoombox(emote.EmoteKey);
                     }
+
+                    if (Configuration.MegaEmoteConfig.EnableVerboseLogging.Value)
+                    {
+                        _log?.LogInfo($"Metadata for '{emote.EmoteKey}' ({emote.DisplayName}): complementary={unlockable.complementary}, canMove={unlockable.canMoveWhileEmoting}, boombox={unlockable.isBoomboxAudio}, audio='{unlockable.overrideAudioClipName}' loop='{unlockable.overrideAudioLoopClipName}'.");
+                    }
                 }
 
                 // Runs inside the try block, so a failure while rebuilding the tab list is logged
@@ -271,6 +309,10 @@ namespace MegaTooManyEmotes.Shared
             }
         }
 
+        // ------------------------------------------------------------------ //
+        // Emote wheel tab
+        // ------------------------------------------------------------------ //
+
         /// <summary>
         /// Rebuilds the dedicated custom category wheel list from <see cref="RegisteredEmotes"/> after
         /// metadata is applied. Safe to call multiple times; clears and refills the static list.
@@ -282,35 +324,29 @@ namespace MegaTooManyEmotes.Shared
             // tab's contents.
             PackTabEmotes.Clear();
 
-            if (EmotesManager.allUnlockableEmotesDict == null || RegisteredEmotes.Count == 0)
-            {
-                return;
-            }
+            if (EmotesManager.allUnlockableEmotesDict == null || RegisteredEmotes.Count == 0) return;
 
-            bool unlockAll = MegaEmoteConfig.UnlockAllByDefault.Value;
+            bool unlockByDefault = Configuration.MegaEmoteConfig.UnlockAllByDefault.Value;
 
-            foreach (var emote in RegisteredEmotes)
+            foreach (var meta in RegisteredEmotes)
             {
-                if (!EmotesManager.allUnlockableEmotesDict.TryGetValue(emote.EmoteKey, out var unlockable) || unlockable == null)
-                {
+                if (!EmotesManager.allUnlockableEmotesDict.TryGetValue(meta.EmoteKey, out var emote) ||
+                    emote == null)
                     continue;
-                }
 
                 // When not unlocking everything, only emotes that SessionManager.IsEmoteUnlocked
                 // reports as unlocked are listed.
-                if (!unlockAll && !SessionManager.IsEmoteUnlocked(unlockable, ""))
-                {
-                    continue;
-                }
-
-                PackTabEmotes.Add(unlockable);
+                if (unlockByDefault || SessionManager.IsEmoteUnlocked(emote, string.Empty))
+                    PackTabEmotes.Add(emote);
             }
 
             // Ordered by display name ignoring case, e.g. "alpha", "Beta", "charlie".
-            PackTabEmotes.Sort((left, right) => string.Compare(left.displayName, right.displayName, StringComparison.OrdinalIgnoreCase));
+            PackTabEmotes.Sort((a, b) =>
+                string.Compare(a.displayName, b.displayName, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
+        /// Appends a custom wheel column for this pack. Idempotent.
         /// Appends one extra emote wheel loadout tab cloned from the first TooManyEmotes slot.
         /// Runs from the ShowEmoteWheel postfix, once the emote menu exists.
         /// </summary>
@@ -320,17 +356,12 @@ namespace MegaTooManyEmotes.Shared
             // Any exception is logged and swallowed so the wheel still opens.
             try
             {
-                if (!MegaEmoteConfig.AddCustomCategoryTab.Value)
-                {
-                    return;
-                }
+                if (!Configuration.MegaEmoteConfig.AddCustomCategoryTab.Value) return;
 
                 // With an empty pack list no tab is made now, but a later opening can still add it
                 // once the list has entries.
-                if (string.IsNullOrEmpty(_tabDisplayName) || PackTabEmotes.Count == 0)
-                {
-                    return;
-                }
+                if (string.IsNullOrEmpty(_tabDisplayName)) return;
+                if (PackTabEmotes.Count == 0) return;
 
                 if (TooManyEmotes.UI.EmoteMenu.menuGameObject == null
                     || TooManyEmotes.UI.EmoteMenu.emoteLoadoutUIElementsList == null
@@ -350,6 +381,7 @@ namespace MegaTooManyEmotes.Shared
                     return;
                 }
 
+                // Already registered?
                 // A slot whose loadoutName equals the tab name exactly means the tab was added on
                 // an earlier opening.
                 for (var i = 0; i < TooManyEmotes.UI.EmoteMenu.emoteLoadoutUIElementsList.Count; i++)
@@ -449,6 +481,8 @@ namespace MegaTooManyEmotes.Shared
         private static void AdjustLoadoutListLayout(Transform loadoutsParent)
         {
             var count = TooManyEmotes.UI.EmoteMenu.emoteLoadoutUIElementsList.Count;
+            // Once more than seven tabs exist, shrink all tabs together relative to the original
+            // prefab layout so they still fit.
             // Seven or fewer slots are left as they are; adding the pack tab to seven slots makes
             // eight and triggers the resize.
             if (count <= 7)
@@ -559,6 +593,10 @@ namespace MegaTooManyEmotes.Shared
             }
         }
 
+        // ------------------------------------------------------------------ //
+        // Audio manager integration
+        // ------------------------------------------------------------------ //
+
         /// <summary>
         /// Adds one clip to each AudioManager collection that was resolved and has the expected
         /// type. Set adds ignore duplicates and dictionary entries are overwritten by key.
@@ -592,6 +630,7 @@ namespace MegaTooManyEmotes.Shared
         }
 
         /// <summary>
+        /// Registers every loaded audio clip into all AudioManager sets/dicts.
         /// Injects already decoded clips into AudioManager tracking sets/dictionaries so boombox
         /// playback can find them.
         /// Lazily-loaded bundled audio is skipped until first use via <see cref="TryGetAudioClip"/>.
@@ -601,35 +640,23 @@ namespace MegaTooManyEmotes.Shared
             // Pushes every clip in AudioByKey into the AudioManager collections. It runs after
             // Initialize, after each OGG decode and after a cache clear, and repeating it changes
             // nothing.
-            if (AudioByKey.Count == 0)
-            {
-                return;
-            }
+            if (AudioByKey.Count == 0) return;
 
-            var loadedSet = _loadedAudioClipsField?.GetValue(null) as HashSet<AudioClip>;
-            var loadedDmcaSet = _loadedAudioClipsDmcaFreeField?.GetValue(null) as HashSet<AudioClip>;
-            var dictionary = _audioClipsDictDmcaField?.GetValue(null) as Dictionary<string, AudioClip>;
-            var dmcaDictionary = _audioClipsDictDmcaFreeField?.GetValue(null) as Dictionary<string, AudioClip>;
+            var loadedSet    = _loadedAudioClipsField?.GetValue(null)        as HashSet<AudioClip>;
+            var loadedSetDmca = _loadedAudioClipsDmcaFreeField?.GetValue(null) as HashSet<AudioClip>;
+            var dictDmca     = _audioClipsDictDmcaField?.GetValue(null)     as Dictionary<string, AudioClip>;
+            var dictDmcaFree = _audioClipsDictDmcaFreeField?.GetValue(null) as Dictionary<string, AudioClip>;
 
-            foreach (var (key, clip) in AudioByKey)
+            foreach (var kvp in AudioByKey)
             {
-                if (clip == null)
-                {
-                    continue;
-                }
+                var clipName = kvp.Key;
+                var clip = kvp.Value;
+                if (clip == null) continue;
 
                 loadedSet?.Add(clip);
-                loadedDmcaSet?.Add(clip);
-
-                if (dictionary != null)
-                {
-                    dictionary[key] = clip;
-                }
-
-                if (dmcaDictionary != null)
-                {
-                    dmcaDictionary[key] = clip;
-                }
+                loadedSetDmca?.Add(clip);
+                if (dictDmca != null)    dictDmca[clipName]    = clip;
+                if (dictDmcaFree != null) dictDmcaFree[clipName] = clip;
             }
         }
 
@@ -674,6 +701,8 @@ namespace MegaTooManyEmotes.Shared
         }
 
         /// <summary>
+        /// Returns the loaded AudioClip for a name key (e.g. "my_dance_start"),
+        /// or false if it is not a registered emote audio clip.
         /// Checks decoded clips first and reloads their audio data if it was unloaded, then loads a
         /// lazy bundle clip by its resolved path. A loaded bundle clip is renamed to the key,
         /// cached and registered. A key whose OGG decode is still pending returns false.
@@ -731,6 +760,10 @@ namespace MegaTooManyEmotes.Shared
                     PendingAudioKeys.Contains(clipName));
         }
 
+        // ------------------------------------------------------------------ //
+        // Per-emote registration
+        // ------------------------------------------------------------------ //
+
         /// <summary>
         /// Names follow the key. With a loop, key "wave" gives the primary clip "wave_start", the
         /// loop clip "wave_loop" and the audio keys "wave_start" and "wave_loop". Without a loop,
@@ -764,6 +797,7 @@ namespace MegaTooManyEmotes.Shared
                 if (loopClip == null)
                 {
                     _log?.LogWarning($"Could not load loop animation '{def.LoopAnimPath}' from '{def.AnimBundle}' for '{def.DisplayName}'. Falling back to clone.");
+                    // Fall back to a clone of primary if the loop clip is missing.
                     // If the named loop clip is missing, a copy of the primary clip is used
                     // instead and registration goes on.
                     loopClip = UnityEngine.Object.Instantiate(primaryClip);
@@ -775,18 +809,24 @@ namespace MegaTooManyEmotes.Shared
                 loopClip = UnityEngine.Object.Instantiate(primaryClip);
             }
 
+            // Rename clips to TMEID keys
             string primaryClipName = def.Key;
             string? loopClipBaseName = hasLoop ? $"{def.Key}_loop" : null;
 
             string registeredPrimaryName = hasLoop ? $"{primaryClipName}_start" : primaryClipName;
             primaryClip.name = registeredPrimaryName;
 
+            // TMEID pattern: user animations go into customAnimationClips
             // Any TooManyEmotes clip collection that is still null is created before the first
             // add.
-            TooManyEmotes.Plugin.customAnimationClips ??= new List<AnimationClip>();
-            TooManyEmotes.Plugin.customAnimationClipsHash ??= new HashSet<AnimationClip>();
-            TooManyEmotes.Plugin.customAnimationClipsLoopDict ??= new Dictionary<string, AnimationClip>();
-            TooManyEmotes.Plugin.complementaryAnimationClips ??= new List<AnimationClip>();
+            if (Plugin.customAnimationClips == null)
+                Plugin.customAnimationClips = new List<AnimationClip>();
+            if (Plugin.customAnimationClipsHash == null)
+                Plugin.customAnimationClipsHash = new HashSet<AnimationClip>();
+            if (Plugin.customAnimationClipsLoopDict == null)
+                Plugin.customAnimationClipsLoopDict = new Dictionary<string, AnimationClip>();
+            if (Plugin.complementaryAnimationClips == null)
+                Plugin.complementaryAnimationClips = new List<AnimationClip>();
 
             if (!TooManyEmotes.Plugin.customAnimationClipsHash.Contains(primaryClip))
             {
@@ -866,14 +906,36 @@ namespace MegaTooManyEmotes.Shared
         /// </summary>
         private static AnimationClip? FindLoopingHumanoidTemplateClip()
         {
-            return
-                PickTemplate(TooManyEmotes.Plugin.customAnimationClips, requireHumanoid: true, requireLooping: true) ??
-                PickTemplate(TooManyEmotes.Plugin.complementaryAnimationClips, requireHumanoid: true, requireLooping: true) ??
-                PickTemplate(TooManyEmotes.Plugin.customAnimationClips, requireHumanoid: true, requireLooping: false) ??
-                PickTemplate(TooManyEmotes.Plugin.complementaryAnimationClips, requireHumanoid: true, requireLooping: false) ??
-                PickTemplate(TooManyEmotes.Plugin.customAnimationClips, requireHumanoid: false, requireLooping: false) ??
-                PickTemplate(TooManyEmotes.Plugin.complementaryAnimationClips, requireHumanoid: false, requireLooping: false);
+            var sources = new[]
+            {
+                Plugin.customAnimationClips,
+                Plugin.complementaryAnimationClips
+            };
+
+            foreach (var source in sources)
+            {
+                var clip = FindTemplateClipCore(source, requireHumanoid: true, requireLooping: true);
+                if (clip != null) return clip;
+            }
+
+            foreach (var source in sources)
+            {
+                var clip = FindTemplateClipCore(source, requireHumanoid: true, requireLooping: false);
+                if (clip != null) return clip;
+            }
+
+            foreach (var source in sources)
+            {
+                var clip = FindTemplateClipCore(source, requireHumanoid: false, requireLooping: false);
+                if (clip != null) return clip;
+            }
+
+            return null;
         }
+
+        // ------------------------------------------------------------------ //
+        // VMD registration
+        // ------------------------------------------------------------------ //
 
         /// <summary>
         /// Parses the VMD file, then uses a copy of a template clip, named after the key, as the
@@ -907,9 +969,12 @@ namespace MegaTooManyEmotes.Shared
             AnimationClip vmdClip = UnityEngine.Object.Instantiate(templateClip);
             vmdClip.name = clipName;
 
-            TooManyEmotes.Plugin.customAnimationClips ??= new List<AnimationClip>();
-            TooManyEmotes.Plugin.customAnimationClipsHash ??= new HashSet<AnimationClip>();
-            TooManyEmotes.Plugin.complementaryAnimationClips ??= new List<AnimationClip>();
+            if (Plugin.customAnimationClips == null)
+                Plugin.customAnimationClips = new List<AnimationClip>();
+            if (Plugin.customAnimationClipsHash == null)
+                Plugin.customAnimationClipsHash = new HashSet<AnimationClip>();
+            if (Plugin.complementaryAnimationClips == null)
+                Plugin.complementaryAnimationClips = new List<AnimationClip>();
 
             if (!TooManyEmotes.Plugin.customAnimationClipsHash.Contains(vmdClip))
             {
@@ -948,6 +1013,10 @@ namespace MegaTooManyEmotes.Shared
             RegisteredEmotes.Add(new RegisteredEmoteMeta(def.Key, def.DisplayName, def.CanMove, clipName, audioName, null));
             return true;
         }
+
+        // ------------------------------------------------------------------ //
+        // Helpers
+        // ------------------------------------------------------------------ //
 
         /// <summary>
         /// Maps each asset name to itself in a dictionary that ignores case, so a request that
@@ -990,12 +1059,12 @@ namespace MegaTooManyEmotes.Shared
         /// A path not found in the lookup is passed through as given; a null result from LoadAsset
         /// reaches the caller, which logs it.
         /// </summary>
-        private static T? LoadAssetCaseInsensitive<T>(AssetBundle bundle, Dictionary<string, string> lookup, string requestedPath)
+        private static T LoadAssetCaseInsensitive<T>(
+            AssetBundle bundle, Dictionary<string, string> lookup, string requestedPath)
             where T : UnityEngine.Object
         {
-            var resolvedPath = lookup.TryGetValue(requestedPath, out var mappedPath) ? mappedPath : requestedPath;
-
-            return bundle.LoadAsset<T>(resolvedPath);
+            string effectivePath = lookup.TryGetValue(requestedPath, out var found) ? found : requestedPath;
+            return bundle.LoadAsset<T>(effectivePath);
         }
 
         /// <summary>
@@ -1012,12 +1081,20 @@ namespace MegaTooManyEmotes.Shared
             _complementaryEmotesDefaultField = AccessTools.Field(typeof(EmotesManager), "complementaryEmotesDefault");
         }
 
+        // ------------------------------------------------------------------ //
+        // Persistent state
+        // ------------------------------------------------------------------ //
+
         /// <summary>
         /// LoadedBundles and BundleLookups share keys: the bundle file name, compared ignoring
         /// case.
         /// </summary>
-        private static readonly Dictionary<string, AssetBundle> LoadedBundles = new(StringComparer.OrdinalIgnoreCase);
-        private static readonly Dictionary<string, Dictionary<string, string>> BundleLookups = new(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, AssetBundle> LoadedBundles =
+            new(StringComparer.OrdinalIgnoreCase);
+
+        private static readonly Dictionary<string, Dictionary<string, string>> BundleLookups =
+            new(StringComparer.OrdinalIgnoreCase);
+        // Loaded audio clips by TMEID clip key.
         /// <summary>
         /// Decoded clips by audio key, compared with exact case.
         /// </summary>
@@ -1027,6 +1104,7 @@ namespace MegaTooManyEmotes.Shared
         /// after a cache clear.
         /// </summary>
         private static readonly Dictionary<string, LazyAudioSpec> LazyAudioSpecs = new(StringComparer.Ordinal);
+        // Holds clip keys whose async load has not yet finished (VMD OGG streams).
         /// <summary>
         /// OGG keys whose decode has not finished; the coroutine removes each key whether or not
         /// the decode succeeds.
@@ -1040,6 +1118,7 @@ namespace MegaTooManyEmotes.Shared
         /// This same instance becomes the pack tab's loadout in EmoteMenu.emoteLoadouts.
         /// </summary>
         private static readonly List<TooManyEmotes.UnlockableEmote> PackTabEmotes = new();
+        // Name of the custom emote wheel tab.
         /// <summary>
         /// Empty until Initialize runs, and an empty value prevents the tab from being added.
         /// </summary>
@@ -1057,6 +1136,10 @@ namespace MegaTooManyEmotes.Shared
             string? LoopAudioKey);
 
         private readonly record struct LazyAudioSpec(AssetBundle Bundle, string AssetPath);
+
+        // ------------------------------------------------------------------ //
+        // OGG audio loading
+        // ------------------------------------------------------------------ //
 
         /// <summary>
         /// The file path becomes an absolute file URI for UnityWebRequest. streamAudio is turned
@@ -1100,6 +1183,21 @@ namespace MegaTooManyEmotes.Shared
             // The new clip is registered together with all other decoded clips.
             RegisterAllAudioInManager();
             _log?.LogInfo($"Loaded OGG audio '{audioKey}' ({clip.length:F2}s).");
+        }
+
+        internal static AnimationClip? FindTemplateClipCore(IEnumerable<AnimationClip>? source, bool requireHumanoid, bool requireLooping)
+        {
+            if (source == null) return null;
+
+            foreach (var clip in source)
+            {
+                if (clip == null || clip.length <= 0.5f) continue;
+                if (requireHumanoid && !clip.isHumanMotion) continue;
+                if (requireLooping && !clip.isLooping) continue;
+                return clip;
+            }
+
+            return null;
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace MegaTooManyEmotes.Shared
         [HarmonyPostfix]
         private static void AfterClearAudioClipCache()
         {
-            MegaEmoteLoader.RegisterAllAudioInManager();
+            MegaEmoteLoader.OnClearAudioClipCache();
         }
 
         [HarmonyPatch(typeof(AudioManager), nameof(AudioManager.LoadAudioClip))]
