@@ -72,9 +72,10 @@ var performed = EmotesManager.allUnlockableEmotes.FirstOrDefault();
 first.PerformEmote(performed);
 Thread.Sleep(250);
 second.SyncWithEmoteController(first);
+var lateUpdate = typeof(EmoteController).GetMethod("LateUpdate", BindingFlags.Instance | BindingFlags.NonPublic)!;
 for (var step = 0; step < 3; step++)
 {
-    typeof(EmoteController).GetMethod("LateUpdate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(first, null);
+    lateUpdate.Invoke(first, null);
     Console.WriteLine($"'{performed?.emoteName}' first t={first.currentAnimationTime:F2}s second t={second.currentAnimationTime:F2}s");
     Thread.Sleep(250);
 }

@@ -88,7 +88,7 @@ public abstract class TestHost : IDisposable
         Configuration.MegaEmoteConfig.Bind(new BepInEx.Configuration.ConfigFile(Path.Combine(Folder, Guid + ".cfg"), true), Guid);
         if (!Harmony.HasAnyPatches(Guid)) new Harmony(Guid).PatchAll(typeof(MegaEmoteLoader).Assembly);
         MegaEmoteLoader.Initialize(Folder, tabName, bundles, catalog, vmd ?? Array.Empty<VmdEmoteDef>(),
-            new GameObject("Host").AddComponent<MegaTooManyEmotes.Plugin>(), new ManualLogSource(Guid));
+            new GameObject("Host").AddComponent<MonoBehaviour>(), new ManualLogSource(Guid));
     }
 
     private protected static MegaEmoteDef Def(string key, string anim, string? loopAnim = null, string? audio = null, string? loopAudio = null, bool canMove = false, bool overlap = false) =>
