@@ -13,7 +13,6 @@ using MegaTooManyEmotes.Configuration;
 using MegaTooManyEmotes.Shared;
 using TooManyEmotes;
 using UnityEngine;
-using MegaEmoteConfig = MegaTooManyEmotes.Configuration.MegaEmoteConfig;
 
 namespace MegaTooManyEmotes
 {

@@ -2,7 +2,7 @@ using BepInEx.Configuration;
 
 namespace MegaTooManyEmotes.Shared
 {
-    internal static class MegaEmoteConfig
+    file static class MegaEmoteConfig
     {
         internal static ConfigEntry<bool> UnlockAllByDefault { get; private set; }
         internal static ConfigEntry<bool> PlayAudioWithoutBoombox { get; private set; }

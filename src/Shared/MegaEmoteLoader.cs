@@ -151,8 +151,8 @@ namespace MegaTooManyEmotes.Shared
             }
 
             // Both settings are read once here and used for every definition in this run.
-            var unlockByDefault = Configuration.MegaEmoteConfig.UnlockAllByDefault.Value;
-            var includeBaseOverlaps = Configuration.MegaEmoteConfig.IncludeBaseTooManyEmotesOverlaps.Value;
+            var unlockByDefault = MegaEmoteConfig.UnlockAllByDefault.Value;
+            var includeBaseOverlaps = MegaEmoteConfig.IncludeBaseTooManyEmotesOverlaps.Value;
 
             int registered = 0;
             // Phase 2: Register bundle animation clips.
@@ -226,9 +226,9 @@ namespace MegaTooManyEmotes.Shared
             _isApplyingMetadata = true;     
             try
             {
-                var traversalEnabled = Configuration.MegaEmoteConfig.EnableTraversalEmotes.Value;
-                var playAudioLocalOnly = Configuration.MegaEmoteConfig.PlayAudioWithoutBoombox.Value;
-                var unlockAll = Configuration.MegaEmoteConfig.UnlockAllByDefault.Value;
+                var traversalEnabled = MegaEmoteConfig.EnableTraversalEmotes.Value;
+                var playAudioLocalOnly = MegaEmoteConfig.PlayAudioWithoutBoombox.Value;
+                var unlockAll = MegaEmoteConfig.UnlockAllByDefault.Value;
 
                 // Keep the shared complementary defaults list in sync with the unlocked pack emotes.
                 var complementaryDefaults =
@@ -287,7 +287,7 @@ namespace MegaTooManyEmotes.Shared
                         AdditionalEmoteData.SetEmoteDoesNotUseBoombox(emote.EmoteKey);
                     }
 
-                    if (Configuration.MegaEmoteConfig.EnableVerboseLogging.Value)
+                    if (MegaEmoteConfig.EnableVerboseLogging.Value)
                     {
                         _log?.LogInfo($"Metadata for '{emote.EmoteKey}' ({emote.DisplayName}): complementary={unlockable.complementary}, canMove={unlockable.canMoveWhileEmoting}, boombox={unlockable.isBoomboxAudio}, audio='{unlockable.overrideAudioClipName}' loop='{unlockable.overrideAudioLoopClipName}'.");
                     }
@@ -326,7 +326,7 @@ namespace MegaTooManyEmotes.Shared
 
             if (EmotesManager.allUnlockableEmotesDict == null || RegisteredEmotes.Count == 0) return;
 
-            bool unlockByDefault = Configuration.MegaEmoteConfig.UnlockAllByDefault.Value;
+            bool unlockByDefault = MegaEmoteConfig.UnlockAllByDefault.Value;
 
             foreach (var meta in RegisteredEmotes)
             {
@@ -356,7 +356,7 @@ namespace MegaTooManyEmotes.Shared
             // Any exception is logged and swallowed so the wheel still opens.
             try
             {
-                if (!Configuration.MegaEmoteConfig.AddCustomCategoryTab.Value) return;
+                if (!MegaEmoteConfig.AddCustomCategoryTab.Value) return;
 
                 // With an empty pack list no tab is made now, but a later opening can still add it
                 // once the list has entries.
