@@ -268,14 +268,10 @@ internal static class VmdEmotePlayer
         var animator = controller.animator;
         if (animator == null || !animator.isHuman) return null;
 
+        // Every bone slot is looked up, as the array serves each later clip on this controller.
         var arr = new Transform[BoneSlotCount];
-        for (int b = 0; b < data.BoneCount; b++)
-        {
-            HumanBodyBones bone = data.BoneIds[b];
-            int idx = (int)bone;
-            if ((uint)idx < BoneSlotCount)
-                arr[idx] = animator.GetBoneTransform(bone);
-        }
+        for (int i = 0; i < BoneSlotCount; i++)
+            arr[i] = animator.GetBoneTransform((HumanBodyBones)i);
 
         ControllerBoneCache.Add(controller, arr);
         return arr;

@@ -11,6 +11,7 @@ namespace MegaTooManyEmotes.Tests;
 public class VmdEmoteTests : TestHost
 {
     private static readonly Quaternion SpinePose = new(0f, 0.6f, 0f, 0.8f);
+    private static readonly Quaternion ChestPose = new(0.6f, 0f, 0f, 0.8f);
 
     private static EmoteController Controller()
     {
@@ -27,16 +28,18 @@ public class VmdEmoteTests : TestHost
     {
         Bundle("anims", "a/base.anim | length=0.6 humanoid loop");
         Vmdb("wave.vmdb", new[] { HumanBodyBones.Hips, HumanBodyBones.Spine }, 11, 1f, (_, bone) => bone == 1 ? SpinePose : Quaternion.identity);
+        Vmdb("bow.vmdb", new[] { HumanBodyBones.Hips, HumanBodyBones.Spine, HumanBodyBones.Chest }, 11, 1f, (_, bone) => bone == 2 ? ChestPose : Quaternion.identity);
         Vmdb("broken.vmdb", new[] { HumanBodyBones.Hips }, 2, 1f, (_, _) => Quaternion.identity, magic: "XXXX");
 
         Initialize(new[] { "anims" }, new[] { Def("base", "a/base.anim") }, new[]
         {
             new VmdEmoteDef("vmd_wave", "Vmd Wave", "wave.vmdb", null, false, false),
+            new VmdEmoteDef("vmd_bow", "Vmd Bow", "bow.vmdb", null, false, false),
             new VmdEmoteDef("vmd_broken", "Broken", "broken.vmdb", null, false, false),
         });
 
         Assert.Contains("Invalid VMDB magic header", Log);
-        Assert.Contains("Registered 2 emotes across 1 bundles and 2 VMD clips.", Log);
+        Assert.Contains("Registered 3 emotes across 1 bundles and 3 VMD clips.", Log);
         Assert.False(EmotesManager.allUnlockableEmotesDict.ContainsKey("vmd_broken"));
         var wave = Emote("vmd_wave");
         Assert.Equal("vmd_wave", wave.animationClip.name);
@@ -57,6 +60,13 @@ public class VmdEmoteTests : TestHost
         var spine = first.animator.GetBoneTransform(HumanBodyBones.Spine).localRotation;
         Assert.Equal(SpinePose.y, spine.y, 3);
         Assert.Equal(SpinePose.w, spine.w, 3);
+
+        // A later clip on the same character also drives a bone the first one left alone.
+        first.PerformEmote(Emote("vmd_bow"));
+        typeof(EmoteController).GetMethod("LateUpdate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(first, null);
+        var chest = first.animator.GetBoneTransform(HumanBodyBones.Chest).localRotation;
+        Assert.Equal(ChestPose.x, chest.x, 3);
+        Assert.Equal(ChestPose.w, chest.w, 3);
     }
 
     [Theory]
