@@ -1187,17 +1187,7 @@ namespace MegaTooManyEmotes.Shared
 
         internal static AnimationClip? FindTemplateClipCore(IEnumerable<AnimationClip>? source, bool requireHumanoid, bool requireLooping)
         {
-            if (source == null) return null;
-
-            foreach (var clip in source)
-            {
-                if (clip == null || clip.length <= 0.5f) continue;
-                if (requireHumanoid && !clip.isHumanMotion) continue;
-                if (requireLooping && !clip.isLooping) continue;
-                return clip;
-            }
-
-            return null;
+            return PickTemplate(source, requireHumanoid, requireLooping);
         }
 
         /// <summary>
