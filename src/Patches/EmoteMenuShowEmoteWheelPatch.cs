@@ -13,7 +13,7 @@ namespace MegaTooManyEmotes.Patches
     /// loadout tab once the emote menu has been built.
     /// </summary>
     [HarmonyPatch(typeof(TooManyEmotes.UI.EmoteMenu), nameof(TooManyEmotes.UI.EmoteMenu.ShowEmoteWheel), new Type[] { typeof(int) })]
-    internal static class EmoteMenuResetSelectedPatch
+    internal static class EmoteMenuShowEmoteWheelPatch
     {
         // Runs after every ShowEmoteWheel(int) call; the loader's checks make later calls do
         // nothing.
