@@ -4,8 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using BepInEx.Logging;
-using HarmonyLib;
-using MegaTooManyEmotes.Shared;
 using TooManyEmotes;
 using UnityEngine;
 
