@@ -1117,7 +1117,7 @@ namespace MegaTooManyEmotes.Shared
         /// <summary>
         /// This same instance becomes the pack tab's loadout in EmoteMenu.emoteLoadouts.
         /// </summary>
-        private static readonly List<TooManyEmotes.UnlockableEmote> PackTabEmotes = new();
+        private static readonly List<UnlockableEmote> PackTabEmotes = new();
         // Name of the custom emote wheel tab.
         /// <summary>
         /// Empty until Initialize runs, and an empty value prevents the tab from being added.
