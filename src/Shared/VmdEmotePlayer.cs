@@ -249,7 +249,13 @@ internal static class VmdEmotePlayer
 
     private static void ComposeMissingDistalFingers(SkeletonCalibration cal)
     {
-        Span<int> distalIndices = [26, 29, 32, 35, 38, 41, 44, 47, 50, 53];
+        Span<int> distalIndices =
+        [
+            (int)HumanBodyBones.LeftThumbDistal, (int)HumanBodyBones.LeftIndexDistal, (int)HumanBodyBones.LeftMiddleDistal,
+            (int)HumanBodyBones.LeftRingDistal, (int)HumanBodyBones.LeftLittleDistal,
+            (int)HumanBodyBones.RightThumbDistal, (int)HumanBodyBones.RightIndexDistal, (int)HumanBodyBones.RightMiddleDistal,
+            (int)HumanBodyBones.RightRingDistal, (int)HumanBodyBones.RightLittleDistal,
+        ];
         foreach (int idx in distalIndices)
         {
             int proximalIdx = idx - 1;
