@@ -258,9 +258,9 @@ internal static class VmdEmotePlayer
         ];
         foreach (int idx in distalIndices)
         {
-            int proximalIdx = idx - 1;
-            if (!cal.HasBone[idx] && cal.HasBone[proximalIdx])
-                FrameQuats[proximalIdx] = FrameQuats[proximalIdx] * FrameQuats[idx];
+            int intermediateIdx = idx - 1;
+            if (!cal.HasBone[idx] && cal.HasBone[intermediateIdx])
+                FrameQuats[intermediateIdx] = FrameQuats[intermediateIdx] * FrameQuats[idx];
         }
     }
 
