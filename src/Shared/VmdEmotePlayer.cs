@@ -241,10 +241,10 @@ internal static class VmdEmotePlayer
     private static void ComposeMissingBone(SkeletonCalibration cal, HumanBodyBones missingBone, HumanBodyBones parentOrChildFallback)
     {
         int missingIdx = (int)missingBone;
-        int childIdx = (int)parentOrChildFallback;
+        int fallbackIdx = (int)parentOrChildFallback;
 
-        if (!cal.HasBone[missingIdx] && cal.HasBone[childIdx])
-            FrameQuats[childIdx] = missingBone == HumanBodyBones.UpperChest ? FrameQuats[childIdx] * FrameQuats[missingIdx] : FrameQuats[missingIdx] * FrameQuats[childIdx];
+        if (!cal.HasBone[missingIdx] && cal.HasBone[fallbackIdx])
+            FrameQuats[fallbackIdx] = missingBone == HumanBodyBones.UpperChest ? FrameQuats[fallbackIdx] * FrameQuats[missingIdx] : FrameQuats[missingIdx] * FrameQuats[fallbackIdx];
     }
 
     private static void ComposeMissingDistalFingers(SkeletonCalibration cal)
