@@ -613,9 +613,9 @@ namespace MegaTooManyEmotes.Shared
                 loadedSet.Add(clip);
             }
 
-            if (_loadedAudioClipsDmcaFreeField?.GetValue(null) is HashSet<AudioClip> loadedDmcaSet)
+            if (_loadedAudioClipsDmcaFreeField?.GetValue(null) is HashSet<AudioClip> loadedDmcaFreeSet)
             {
-                loadedDmcaSet.Add(clip);
+                loadedDmcaFreeSet.Add(clip);
             }
 
             if (_audioClipsDictDmcaField?.GetValue(null) is Dictionary<string, AudioClip> dictionary)
@@ -623,9 +623,9 @@ namespace MegaTooManyEmotes.Shared
                 dictionary[key] = clip;
             }
 
-            if (_audioClipsDictDmcaFreeField?.GetValue(null) is Dictionary<string, AudioClip> dmcaDictionary)
+            if (_audioClipsDictDmcaFreeField?.GetValue(null) is Dictionary<string, AudioClip> dmcaFreeDictionary)
             {
-                dmcaDictionary[key] = clip;
+                dmcaFreeDictionary[key] = clip;
             }
         }
 
