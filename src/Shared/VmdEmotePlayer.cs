@@ -11,7 +11,7 @@ namespace MegaTooManyEmotes.Shared;
 
 internal static class VmdEmotePlayer
 {
-    private const int BoneSlotCount = 55;
+    private const int BoneSlotCount = (int)HumanBodyBones.LastBone;
     private static readonly Dictionary<string, VmdClipData> ClipsByEmoteKey = new(StringComparer.Ordinal);
     private static readonly ConditionalWeakTable<EmoteController, Transform[]> ControllerBoneCache = new();
     private static readonly ConditionalWeakTable<EmoteController, VmdPlaybackClock> ControllerClocks = new();
